@@ -304,9 +304,9 @@ namespace StreamTv2
             string rootPath = String.Format(@"{0}\Team MediaPortal\MediaPortal TV Server\StreamTv\wwwroot", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
             try
             {
-                // The trailing backslash stops a sibling folder such as "wwwroot2" from passing
-                // the prefix check.
-                string root = Path.GetFullPath(rootPath).TrimEnd('\\') + "\\";
+                // The trailing directory separator stops a sibling folder such as "wwwroot2" from
+                // passing the prefix check.
+                string root = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string resolved = Path.GetFullPath(fullPath);
                 if (!resolved.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                     return false;
