@@ -43,10 +43,10 @@ namespace StreamTv2
                     {
                         Name = items.Attribute("name").Value,
                         Value = items.Value,
-                        Force = Boolean.Parse(items.Attribute("changeable").Value)
+                        Force = !Boolean.Parse(items.Attribute("changeable").Value)
                     }).ToList();
 
-                // An option with changeable="true" overwrites the client value. Otherwise it only
+                // An option with changeable="false" overwrites the client value. Otherwise it only
                 // fills a missing key, so the client's value wins.
                 foreach (var option in options)
                 {

@@ -152,16 +152,17 @@ namespace StreamTv2
                                             else
                                                 HttpResponses.InternalServerError(ref clientContext);
 
-                                            // The error response is already closed. ContentType
-                                            // and the later plugin calls below still run against
-                                            // the closed response, and any exception they throw
-                                            // lands in the catch.
+                                            // The error response is already closed, so nothing
+                                            // more is set on it and the plugin is not asked for
+                                            // heartbeats or a buffer size.
                                             readable = false;
                                         }
-
-                                        clientContext.Response.ContentType = mime;
-                                        heartbeatrequired = service.HeatbeatRequired(clientContext.Request.RequestTraceIdentifier.ToString());
-                                        bufferSize = service.BufferSize(clientContext.Request.RequestTraceIdentifier.ToString());
+                                        else
+                                        {
+                                            clientContext.Response.ContentType = mime;
+                                            heartbeatrequired = service.HeatbeatRequired(clientContext.Request.RequestTraceIdentifier.ToString());
+                                            bufferSize = service.BufferSize(clientContext.Request.RequestTraceIdentifier.ToString());
+                                        }
                                     }
                                     catch (Exception ex)
                                     {
@@ -182,8 +183,18 @@ namespace StreamTv2
                             }
                             else
                             {
-                                media = new FileStream(location, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                                clientContext.Response.ContentType = Mime.Get(fileExt);
+                                try
+                                {
+                                    media = new FileStream(location, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                                    clientContext.Response.ContentType = Mime.Get(fileExt);
+                                }
+                                catch (Exception)
+                                {
+                                    // A file that exists but cannot be opened is answered 500, and
+                                    // the accept loop goes on.
+                                    HttpResponses.InternalServerError(ref clientContext);
+                                    readable = false;
+                                }
                             }
                             #endregion
 
@@ -261,7 +272,7 @@ namespace StreamTv2
             }
             else
             {
-                folders = address.AbsolutePath.Substring(0, address.AbsolutePath.LastIndexOf('/'));
+                folders = address.LocalPath.Substring(0, address.LocalPath.LastIndexOf('/'));
                 folders = folders.Replace("/", "\\");
                 // Strips the "\tvserver" prefix, which is 9 characters, so folders is relative to
                 // wwwroot. /TvServer/a/b.x gives "\a".
@@ -269,14 +280,14 @@ namespace StreamTv2
                     folders = folders.Substring(9);
                 // A dot is treated as an extension separator only when it lies after the last
                 // slash. With /a.b/c, the dot sits in a folder name, so there is no extension.
-                if (address.AbsolutePath.Contains('.') && address.AbsolutePath.LastIndexOf('.') - address.AbsolutePath.LastIndexOf('/') - 1 >= 0)
+                if (address.LocalPath.Contains('.') && address.LocalPath.LastIndexOf('.') - address.LocalPath.LastIndexOf('/') - 1 >= 0)
                 {
-                    file = address.AbsolutePath.Substring(address.AbsolutePath.LastIndexOf('/') + 1, address.AbsolutePath.LastIndexOf('.') - address.AbsolutePath.LastIndexOf('/') - 1);
-                    extension = address.AbsolutePath.Substring(address.AbsolutePath.LastIndexOf('.') + 1);
+                    file = address.LocalPath.Substring(address.LocalPath.LastIndexOf('/') + 1, address.LocalPath.LastIndexOf('.') - address.LocalPath.LastIndexOf('/') - 1);
+                    extension = address.LocalPath.Substring(address.LocalPath.LastIndexOf('.') + 1);
                 }
                 else
                 {
-                    file = address.AbsolutePath.Substring(address.AbsolutePath.LastIndexOf('/') + 1);
+                    file = address.LocalPath.Substring(address.LocalPath.LastIndexOf('/') + 1);
                     extension = "";
                 }
             }

@@ -52,14 +52,26 @@ namespace StreamTv2.Tests
         [Fact]
         public async Task PluginErrorsAndThrowsAnswer500AndAnUnregisteredModule404()
         {
-            ScriptedService service = Register(new ScriptedService { Result = () => ErrorCode.InternalError });
-            Assert.Equal(HttpStatusCode.InternalServerError, (await fixture.Client.GetAsync(fixture.Url("scripted.xml"))).StatusCode);
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                ScriptedService service = Register(new ScriptedService { Result = () => ErrorCode.InternalError });
+                Assert.Equal(HttpStatusCode.InternalServerError, (await fixture.Client.GetAsync(fixture.Url("scripted.xml"))).StatusCode);
 
-            service.Result = () => { throw new InvalidOperationException("plugin fault"); };
-            Assert.Equal(HttpStatusCode.InternalServerError, (await fixture.Client.GetAsync(fixture.Url("scripted.xml"))).StatusCode);
+                // Requests are handled one after another, so the one before has logged by now.
+                File.WriteAllText(Path.Combine(fixture.Folder, "nobody.xml"), "<module name=\"tests.nobody\"/>");
+                Assert.Equal(HttpStatusCode.NotFound, (await fixture.Client.GetAsync(fixture.Url("nobody.xml"))).StatusCode);
+                Assert.DoesNotContain("Plugin fault", log.ToString());
 
-            File.WriteAllText(Path.Combine(fixture.Folder, "nobody.xml"), "<module name=\"tests.nobody\"/>");
-            Assert.Equal(HttpStatusCode.NotFound, (await fixture.Client.GetAsync(fixture.Url("nobody.xml"))).StatusCode);
+                service.Result = () => { throw new InvalidOperationException("plugin fault"); };
+                Assert.Equal(HttpStatusCode.InternalServerError, (await fixture.Client.GetAsync(fixture.Url("scripted.xml"))).StatusCode);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
 
         [Fact]

@@ -8,15 +8,15 @@ namespace StreamTv2.Tests
     public class RulesTests
     {
         [Fact]
-        public void AChangeableOptionOverwritesTheClientsValueAndAFixedOneOnlyFillsAMissingKey()
+        public void AFixedOptionOverwritesTheClientsValueAndAChangeableOneOnlyFillsAMissingKey()
         {
             NameValueCollection query = new NameValueCollection { { "forced", "client" }, { "free", "client" } };
             XDocument module = XDocument.Parse(
                 "<module name=\"m\">" +
-                "<option name=\"forced\" changeable=\"true\">module</option>" +
-                "<option name=\"added\" changeable=\"true\">module</option>" +
-                "<option name=\"free\" changeable=\"false\">module</option>" +
-                "<option name=\"filled\" changeable=\"false\">module</option>" +
+                "<option name=\"forced\" changeable=\"false\">module</option>" +
+                "<option name=\"added\" changeable=\"false\">module</option>" +
+                "<option name=\"free\" changeable=\"true\">module</option>" +
+                "<option name=\"filled\" changeable=\"true\">module</option>" +
                 "</module>");
 
             RequestDetails details = new RequestDetails(query, module, "host", 80);

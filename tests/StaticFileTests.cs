@@ -26,6 +26,19 @@ namespace StreamTv2.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("hello", await response.Content.ReadAsStringAsync());
+
+            File.WriteAllText(Path.Combine(fixture.Folder, "caf\u00e9 2.txt"), "escaped");
+            Assert.Equal("escaped", await fixture.Client.GetStringAsync(fixture.Url("caf%C3%A9%202.txt")));
+        }
+
+        [Fact]
+        public async Task AFileThatCannotBeOpenedAnswers500AndTheServerGoesOn()
+        {
+            string path = Path.Combine(fixture.Folder, "locked.txt");
+            using (new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal(HttpStatusCode.InternalServerError, (await fixture.Client.GetAsync(fixture.Url("locked.txt"))).StatusCode);
+
+            Assert.Equal("", await fixture.Client.GetStringAsync(fixture.Url("locked.txt")));
         }
 
         [Fact]
