@@ -15,7 +15,6 @@ namespace StreamTv2
         {
             try
             {
-                string XmlizedString = null;
                 MemoryStream memoryStream = new MemoryStream();
                 XmlSerializer xs = new XmlSerializer(pObject.GetType());
                 XmlTextWriter xmlTextWriter = new XmlTextWriter(memoryStream, Encoding.UTF8);
@@ -23,9 +22,7 @@ namespace StreamTv2
                 // The serialized bytes may begin with the UTF-8 byte order mark, because
                 // XmlTextWriter with Encoding.UTF8 writes it. GetString keeps that mark as a
                 // leading U+FEFF character in the returned string.
-                memoryStream = (MemoryStream)xmlTextWriter.BaseStream;
-                XmlizedString = UTF8ByteArrayToString(memoryStream.ToArray());
-                return XmlizedString;
+                return UTF8ByteArrayToString(memoryStream.ToArray());
             }
             catch (Exception)
             {
@@ -48,15 +45,13 @@ namespace StreamTv2
         static string UTF8ByteArrayToString(byte[] characters)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            string constructedString = encoding.GetString(characters);
-            return (constructedString);
+            return encoding.GetString(characters);
         }
 
         static byte[] StringToUTF8ByteArray(string pXmlString)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] byteArray = encoding.GetBytes(pXmlString);
-            return byteArray;
+            return encoding.GetBytes(pXmlString);
         }
     }
 }

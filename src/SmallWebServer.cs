@@ -303,12 +303,10 @@ namespace StreamTv2
         {
             string fullPath;
 
-            {
-                if (extension == "")
-                    fullPath = String.Format(@"{0}\Team MediaPortal\MediaPortal TV Server\StreamTv\wwwroot{1}\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), folders, file);
-                else
-                    fullPath = String.Format(@"{0}\Team MediaPortal\MediaPortal TV Server\StreamTv\wwwroot{1}\{2}.{3}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), folders, file, extension);
-            }
+            if (extension == "")
+                fullPath = String.Format(@"{0}\Team MediaPortal\MediaPortal TV Server\StreamTv\wwwroot{1}\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), folders, file);
+            else
+                fullPath = String.Format(@"{0}\Team MediaPortal\MediaPortal TV Server\StreamTv\wwwroot{1}\{2}.{3}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), folders, file, extension);
 
             completePath = fullPath;
 
@@ -340,8 +338,7 @@ namespace StreamTv2
         {
             try
             {
-                RequestDetails result = new RequestDetails(query, XDocument.Load(location), host, port);
-                details = result;
+                details = new RequestDetails(query, XDocument.Load(location), host, port);
                 return true;
             }
             catch (Exception)
