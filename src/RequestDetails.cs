@@ -39,11 +39,11 @@ namespace StreamTv2
 
                 // Reading the options
                 var options = localFile.Descendants("option")
-                    .Select(items => new
+                    .Select(element => new
                     {
-                        Name = items.Attribute("name").Value,
-                        Value = items.Value,
-                        Force = !Boolean.Parse(items.Attribute("changeable").Value)
+                        Name = element.Attribute("name").Value,
+                        Value = element.Value,
+                        Force = !Boolean.Parse(element.Attribute("changeable").Value)
                     }).ToList();
 
                 // An option with changeable="false" overwrites the client value. Otherwise it only

@@ -42,10 +42,10 @@ namespace StreamTv2
             return xs.Deserialize(memoryStream);
         }
 
-        static string UTF8ByteArrayToString(byte[] characters)
+        static string UTF8ByteArrayToString(byte[] bytes)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            return encoding.GetString(characters);
+            return encoding.GetString(bytes);
         }
 
         static byte[] StringToUTF8ByteArray(string pXmlString)

@@ -90,7 +90,7 @@ namespace StreamTv2
             Action<Exception> done =
                 e => {
                     if (completed != null)
-                        asyncOp.Post(ah =>
+                        asyncOp.Post(state =>
                         {
                             completed(server, e);
                         }, null);
@@ -364,7 +364,7 @@ namespace StreamTv2
                 e =>
                 {
                     if (completed != null)
-                        asyncOp.Post(ah =>
+                        asyncOp.Post(state =>
                         {
                             completed(source, destination, e);
                         }, null);
@@ -416,7 +416,7 @@ namespace StreamTv2
                 e =>
                 {
                     if (completed != null)
-                        asyncOp.Post(ah =>
+                        asyncOp.Post(state =>
                         {
                             completed(source, destination, service, e);
                         }, null);
